@@ -937,6 +937,8 @@ namespace ASNA.Helpers.DataServices
     /// </summary>
     public interface iQueryFileAdapter
     {
+        Object Result { get; }
+
         void Header(DataTable dt);
 
         void Row(DataTable dt);

@@ -418,9 +418,9 @@ namespace ASNA.Helpers.DataServices
 
     private void ValidateInputs()
     {
-      if (string.IsNullOrEmpty(Args.Inputs.Query) && Args.Inputs.OrderBy.Count > 0) throw new System.ArgumentNullException(@"Paged queries cannot specify 'order by' columns.");
-      if (Args.Inputs.Rows == 0) throw new System.ArgumentNullException(@"Query rows cannot be zero.");
-      if (DGDB == null) throw new System.ArgumentNullException(@"DB not instanced or not connected.");
+      if (string.IsNullOrEmpty(Args.Inputs.Query) && Args.Inputs.OrderBy.Count > 0) throw new System.ArgumentNullException(null, @"Paged queries cannot specify 'order by' columns.");
+      if (Args.Inputs.Rows == 0) throw new System.ArgumentNullException(null, @"Query rows cannot be zero.");
+      if (DGDB == null) throw new System.ArgumentNullException(null, @"DB not instanced or not connected.");
     }
 
 
