@@ -19,8 +19,11 @@ namespace ASNA.Helpers.DataServices.Example
       var Driver = NewDriver(DB, "cmcustno,cmname:name,cmstate:state", 5);
       Driver.Args.Inputs.QueryParms.Add(new QueryField("CMCUSTNO", 0));
       PrintRows(Driver, Driver.Exec());
-      Console.WriteLine("Next page:");
-      PrintRows(Driver, Driver.NextPage());
+      if (Driver.Args.Outputs.MoreRowsForward)
+      {
+        Console.WriteLine("Next page:");
+        PrintRows(Driver, Driver.NextPage());
+      }
 
       Console.WriteLine("Simple query, state TX and name containing 'ar':");
       Driver = NewSimpleQuery(DB);

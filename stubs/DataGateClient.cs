@@ -22,7 +22,7 @@ namespace ASNA.DataGate.Client
 
   public class AdgConnection
   {
-    public string DataBaseName;
+    internal string DataBaseName;
     public SourceProfile SourceProfile = new SourceProfile();
 
     public AdgConnection(string DataBaseName)
