@@ -73,7 +73,7 @@ namespace ASNA.DataGate.Client
 
     public AdgKeyTable NewKeyTable(int FormatIndex)
     {
-      return new AdgKeyTable(Keys.Clone());
+      return new AdgKeyTable(Keys);
     }
 
     public AdgKeyTable NewKeyTable(string FormatName)
@@ -113,9 +113,7 @@ namespace ASNA.DataGate.Client
     /// </summary>
     public void OpenNewAdgDataSet(out AdgDataSet DataSet)
     {
-      Load();
-      Open(File.Select(string.Empty, KeyOrder()));
-      DataSet = new AdgDataSet(File);
+      DataSet = Open(string.Empty, null);
     }
 
     /// <summary>
@@ -124,12 +122,10 @@ namespace ASNA.DataGate.Client
     /// </summary>
     public void OpenSimpleQuery(ref AdgDataSet DataSet, string KeyAttribute, string Selection, string[] Keys, KeyUsages[] Usages)
     {
-      Load();
       var Filter = Regex.Replace(Selection, @"\*(AND|OR)\b", "$1");
       Filter = Regex.Replace(Filter, @"\*?\bCT\s+'((?:[^']|'')*)'", "LIKE '%$1%'");
       var Order = string.Join(", ", Keys.Select((Key, i) => Key + (Usages[i] == KeyUsages.Descending ? " DESC" : " ASC")));
-      Open(File.Select(Filter, Keys.Length == 0 ? KeyOrder() : Order));
-      DataSet = new AdgDataSet(File);
+      DataSet = Open(Filter, Keys.Length == 0 ? null : Order);
     }
 
     /// <summary>
@@ -167,23 +163,19 @@ namespace ASNA.DataGate.Client
       Records = null;
     }
 
-    private void Load()
+    /// <summary>
+    /// Reads the file and opens the records that Filter picks, sorted by Order, or in key order
+    /// when Order is null.
+    /// </summary>
+    private AdgDataSet Open(string Filter, string Order)
     {
       var Names = FileName.Split('/');
       var Set = new DataSet();
       Set.ReadXml(Path.Combine(Connection.DataBaseName, Names[0].ToUpper(), Names[1].ToUpper() + ".xml"), XmlReadMode.ReadSchema);
       File = Set.Tables[0];
-    }
-
-    private void Open(DataRow[] Records)
-    {
-      this.Records = Records;
+      Records = File.Select(Filter, Order ?? string.Join(", ", File.PrimaryKey.Select(Column => Column.ColumnName)));
       Position = 0;
-    }
-
-    private string KeyOrder()
-    {
-      return string.Join(", ", File.PrimaryKey.Select(Column => Column.ColumnName));
+      return new AdgDataSet(File);
     }
 
     /// <summary>
