@@ -534,11 +534,10 @@ namespace ASNA.Helpers.DataServices
                     }
 
 
-                    if (HelperFunctions.CompareStrings(dc.DataType.FullName, "System.Decimal") == 0)
+                    if (HelperFunctions.CompareStrings(dc.DataType.FullName, "System.Decimal") == 0 && !dr.IsNull(dc))
                     {
                         // Decimal columns are parsed back from text so the cell holds a number,
-                        // not a string; a value whose text does not parse as a decimal throws
-                        // here.
+                        // not a string; a null decimal is written as empty text below.
                         ws.Cell(CurrentRow, x).Value = Convert.ToDecimal(dr[dc.ColumnName].ToString());
                     }
                     else

@@ -119,9 +119,9 @@ namespace ASNA.Helpers.DataServices
       switch (HelperFunctions.CompareStrings("DB2", PlatformIdentifier.Trim().ToUpper()) == 0 || HelperFunctions.CompareStrings("IBM I", PlatformIdentifier.Trim().ToUpper()) == 0)
       {
         case true:
-          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(Query, @"\s/*AND\s*", @" *AND ", RegexOptions.IgnoreCase);
-          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(PreppedQuery, @"\s/*OR\s*", @" *OR ", RegexOptions.IgnoreCase);
-          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(PreppedQuery, @"\s/*CT\s*", @" *CT ", RegexOptions.IgnoreCase);
+          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(Query, @"\sAND\b\s*", @" *AND ", RegexOptions.IgnoreCase);
+          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(PreppedQuery, @"\sOR\b\s*", @" *OR ", RegexOptions.IgnoreCase);
+          PreppedQuery = System.Text.RegularExpressions.Regex.Replace(PreppedQuery, @"\sCT\b\s*", @" *CT ", RegexOptions.IgnoreCase);
           break;
 
       }

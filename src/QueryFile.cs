@@ -72,22 +72,28 @@ namespace ASNA.Helpers.DataServices
 
       DGFile = ASNA.Helpers.DataServices.DataGateAPI.OpenDGFileForRead(DGDB, Args.Inputs.Library, Args.Inputs.File);
 
-      switch (Args.Inputs.QueryType)
+      try
       {
-        case QueryType.Simple:
-          this.ReadRowsWithSimpleQuery(RecordsToRead);
-          break;
+        switch (Args.Inputs.QueryType)
+        {
+          case QueryType.Simple:
+            this.ReadRowsWithSimpleQuery(RecordsToRead);
+            break;
 
-        default:
+          default:
 
-          this.ReadRowsWithPagedQuery(RecordsToRead);
-          this.SetBeginningAndEndKeys(DGDS.Tables[0]);
-          break;
+            this.ReadRowsWithPagedQuery(RecordsToRead);
+            this.SetBeginningAndEndKeys(DGDS.Tables[0]);
+            break;
 
+        }
+
+        this.SetRecordCountPhrase();
       }
-
-      this.SetRecordCountPhrase();
-      DGFile.Close();
+      finally
+      {
+        DGFile.Close();
+      }
       var dt = DGDS.Tables[0];
       return dt;
     }

@@ -140,6 +140,7 @@ namespace ASNA.Helpers.DataServices.Tests
       var FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
       Adapter.SaveToLocalFile(FileName);
 
+      Assert.Null(Driver.Args.Error.ErrorMessage);
       using (var Workbook = new XLWorkbook(FileName))
       {
         var Sheet = Workbook.Worksheet("Customers");
@@ -148,6 +149,7 @@ namespace ASNA.Helpers.DataServices.Tests
         Assert.Equal(1m, Sheet.Cell(4, 1).GetValue<decimal>());
         Assert.Equal("Parker Tools", Sheet.Cell(4, 2).GetString());
         Assert.Equal(1520.5m, Sheet.Cell(4, 3).GetValue<decimal>());
+        Assert.Equal("", Sheet.Cell(5, 3).GetString());
         Assert.Equal(22, Sheet.Column(2).Width);
         Assert.StartsWith("Milliseconds:", Sheet.Cell(8, 1).GetString());
       }
@@ -227,6 +229,7 @@ namespace ASNA.Helpers.DataServices.Tests
     {
       Assert.Equal("A = 1 *AND B *CT 'X' *OR C = 2", DataGateAPI.SetCorrectAndOrInQuery("A = 1 AND B CT 'X' OR C = 2", " ibm i "));
       Assert.Equal("A = 1 *AND B = 2", DataGateAPI.SetCorrectAndOrInQuery("A = 1 AND B = 2", "DB2"));
+      Assert.Equal("ORDERNO = 1 *AND CTYPE = 'ANDES'", DataGateAPI.SetCorrectAndOrInQuery("ORDERNO = 1 AND CTYPE = 'ANDES'", "DB2"));
       Assert.Equal("A = 1 AND B CT 'X'", DataGateAPI.SetCorrectAndOrInQuery("A = 1 AND B CT 'X'", "Local folder"));
     }
 
