@@ -419,7 +419,7 @@ namespace ASNA.Helpers.DataServices
 
 
         const decimal HEADING_ROW = 3;
-        #region Iiqueryfileadapter Members
+        #region iQueryFileAdapter Members
 
         public virtual void Header(DataTable dt)
         {
@@ -850,7 +850,7 @@ namespace ASNA.Helpers.DataServices
 
 
 
-        #region Iiqueryfileadapter Members
+        #region iQueryFileAdapter Members
 
         public virtual void Header(DataTable dt)
         {
@@ -882,7 +882,7 @@ namespace ASNA.Helpers.DataServices
         /// </summary>
         private void GetListItemArray(DataTable dt)
         {
-            ListItem[] ds = new ListItem[dt.Rows.Count]; string text = default(string), value = default(string), fa, f; int x = 0;
+            ListItem[] Items = new ListItem[dt.Rows.Count]; string text = default(string), value = default(string), fa, f; int x = 0;
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -918,7 +918,7 @@ namespace ASNA.Helpers.DataServices
 
 
 
-                ds[x] = new ListItem(text, value);
+                Items[x] = new ListItem(text, value);
                 // Text and value are reset so one row's values never carry into the next row's
                 // check.
                 text = null;
@@ -926,7 +926,7 @@ namespace ASNA.Helpers.DataServices
                 x++;
             }
 
-            _Result = ds;
+            _Result = Items;
         }
     }
 

@@ -155,7 +155,7 @@ namespace ASNA.Helpers.DataServices
 
       Args.Outputs.ResultColCount = Args.Inputs.Fields.Length;
 
-      bool moreRecords;
+      bool EndOfFile;
 
       var KeyTable = DGDS.NewKeyTable(0);
       foreach (var X in Args.Inputs.QueryParms)
@@ -173,8 +173,8 @@ namespace ASNA.Helpers.DataServices
       OutputAdapter.Header(DGDS.Tables[0]);
       for (var i = 1; i <= RecordsToRead; i++)
       {
-        moreRecords = DataGateAPI.ReadNextRecord(DGFile, DGDS);
-        if (moreRecords)
+        EndOfFile = DataGateAPI.ReadNextRecord(DGFile, DGDS);
+        if (EndOfFile)
           break;
 
         // Populate Result DataTable
@@ -301,7 +301,7 @@ namespace ASNA.Helpers.DataServices
     {
       bool R;
       var KeyTable = DGDS.NewKeyTable(0);
-      var ExitTheLoop = false;
+      var NoMoreRows = false;
       foreach (var X in Args.Outputs.EndingKeys)
         switch (X)
         {
@@ -315,7 +315,7 @@ namespace ASNA.Helpers.DataServices
       try
       {
         DGFile.SeekKey(SeekMode.RecordAfter, KeyTable);
-        ExitTheLoop = false;
+        NoMoreRows = false;
       }
       catch (ASNA.DataGate.Common.dgException ex)
       {
@@ -323,18 +323,18 @@ namespace ASNA.Helpers.DataServices
         {
 
           case true when ex.Error == ASNA.DataGate.Common.dgErrorNumber.FileEndEncountered:
-            ExitTheLoop = true;
+            NoMoreRows = true;
             break;
 
           case true when ex.Error == ASNA.DataGate.Common.dgErrorNumber.NoRecordsMatchSelectionCriteria:
-            ExitTheLoop = true;
+            NoMoreRows = true;
             break;
 
           default:
             throw ex;
         }
       }
-      R = !ExitTheLoop;
+      R = !NoMoreRows;
 
       return R;
     }
@@ -375,13 +375,13 @@ namespace ASNA.Helpers.DataServices
       var LHS = QueryState.Substring(0, TildeIndex);
       var RHS = QueryState.Substring(TildeIndex + 1);
 
-      string encodedValue1, encodedValue2;
+      string InputsJSON, OutputsJSON;
 
-      encodedValue1 = DataGateAPI.Base64Decode(LHS);
-      encodedValue2 = DataGateAPI.Base64Decode(RHS);
+      InputsJSON = DataGateAPI.Base64Decode(LHS);
+      OutputsJSON = DataGateAPI.Base64Decode(RHS);
 
-      Args.Inputs = JsonConvert.DeserializeObject(encodedValue1, typeof(QueryFileInstanceArgs.InputArgs)) as QueryFileInstanceArgs.InputArgs;
-      Args.Outputs = JsonConvert.DeserializeObject(encodedValue2, typeof(QueryFileInstanceArgs.OutputArgs)) as QueryFileInstanceArgs.OutputArgs;
+      Args.Inputs = JsonConvert.DeserializeObject(InputsJSON, typeof(QueryFileInstanceArgs.InputArgs)) as QueryFileInstanceArgs.InputArgs;
+      Args.Outputs = JsonConvert.DeserializeObject(OutputsJSON, typeof(QueryFileInstanceArgs.OutputArgs)) as QueryFileInstanceArgs.OutputArgs;
 
       Args.Inputs.QueryParms.Clear();
       foreach (var X in Args.Outputs.EndingKeys)
