@@ -418,7 +418,7 @@ namespace ASNA.Helpers.DataServices
         }
 
 
-        const decimal HEADING_ROW = 3;
+        const int HEADING_ROW = 3;
         #region iQueryFileAdapter Members
 
         public virtual void Header(DataTable dt)
@@ -463,19 +463,16 @@ namespace ASNA.Helpers.DataServices
 
             // Headings go on row 3, leaving row 1 for the title and row 2 blank; data starts on
             // row 4.
-            int excelLastColumnValue = 3;
-
-
             int x = 0;
             foreach (DataColumn dc in dt.Columns)
             {
                 if (HelperFunctions.CompareStrings(dc.DataType.FullName, "System.String") == 0)
                 {
-                    ws.Cell(excelLastColumnValue, x + 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    ws.Cell(HEADING_ROW, x + 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 }
                 else
                 {
-                    ws.Cell(excelLastColumnValue, x + 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
+                    ws.Cell(HEADING_ROW, x + 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                 }
 
                 x = x + 1;
@@ -488,12 +485,12 @@ namespace ASNA.Helpers.DataServices
             foreach (string sField in args.Inputs.FieldAliases)
             {
 
-                ws.Cell(excelLastColumnValue, x + 1).Style.Font.Bold = true;
+                ws.Cell(HEADING_ROW, x + 1).Style.Font.Bold = true;
 
-                ws.Cell(excelLastColumnValue, x + 1).Style.Border.TopBorder = XLBorderStyleValues.Medium;
-                ws.Cell(excelLastColumnValue, x + 1).Style.Border.BottomBorder = XLBorderStyleValues.Medium;
+                ws.Cell(HEADING_ROW, x + 1).Style.Border.TopBorder = XLBorderStyleValues.Medium;
+                ws.Cell(HEADING_ROW, x + 1).Style.Border.BottomBorder = XLBorderStyleValues.Medium;
 
-                ws.Cell(excelLastColumnValue, x + 1).Value = sField;
+                ws.Cell(HEADING_ROW, x + 1).Value = sField;
 
                 x = x + 1;
             }
@@ -501,7 +498,7 @@ namespace ASNA.Helpers.DataServices
 
 
 
-            CurrentRow = excelLastColumnValue + 1;
+            CurrentRow = HEADING_ROW + 1;
         }
 
         /// <summary>
@@ -715,7 +712,7 @@ namespace ASNA.Helpers.DataServices
             jsonWriter.WritePropertyName("milliseconds");
 
             // Milliseconds is sent as formatted text such as "1,234", not as a number.
-            jsonWriter.WriteValue((Args.Outputs.Milliseconds).ToString("#,##0"));
+            jsonWriter.WriteValue(Args.Outputs.Milliseconds.ToString("#,##0"));
 
 
 
@@ -815,8 +812,7 @@ namespace ASNA.Helpers.DataServices
             jsonWriter.Close();
 
             // Closing the writer ends any open object, so the builder holds complete JSON here.
-            string retValue = sbJSON.ToString(); 
-            return retValue;
+            return sbJSON.ToString();
         }
     }
 

@@ -49,8 +49,7 @@ namespace ASNA.Helpers.DataServices
     {
       string[] R;
 
-      var Fields = System.Text.RegularExpressions.Regex.Split(FieldsString.Trim(), @"\s*,\s*");
-      R = Fields;
+      R = System.Text.RegularExpressions.Regex.Split(FieldsString.Trim(), @"\s*,\s*");
 
       return R;
     }
@@ -103,7 +102,7 @@ namespace ASNA.Helpers.DataServices
           for (int i = 0; i <= QueryArgs.Inputs.OrderBy.Count - 1; i++)
           {
             Keys[i] = QueryArgs.Inputs.OrderBy[i].FieldName;
-            Usage[i] = (KeyUsages)((int)QueryArgs.Inputs.OrderBy[i].SortOrder);
+            Usage[i] = (KeyUsages)QueryArgs.Inputs.OrderBy[i].SortOrder;
           }
           break;
 
@@ -150,9 +149,7 @@ namespace ASNA.Helpers.DataServices
     {
       AdgKeyTable R;
 
-      var DFormatName = DGFile.GetFormatName(0);
-      var DKeyTable = DGDS.NewKeyTable(DFormatName);
-      R = DKeyTable;
+      R = DGDS.NewKeyTable(DGFile.GetFormatName(0));
 
       return R;
     }

@@ -13,7 +13,7 @@ namespace ASNA.Helpers.DataServices
       string[] FieldNameAndValue;
       QueryFieldInfo FI = new QueryFieldInfo();
       Input = Input.Trim();
-      switch (!Input.StartsWith(@"@") ? false : Input.Contains(@":"))
+      switch (Input.StartsWith(@"@") && Input.Contains(@":"))
       {
         case true:
           Input = Parse.RemoveLeadingChar(Input, @"@");
@@ -84,9 +84,7 @@ namespace ASNA.Helpers.DataServices
       switch (Value.Contains(Delimiter))
       {
         case true:
-
-          var Tokens = Regex.Split(Value.Trim(), string.Format(@"\s*{0}\s*", Delimiter));
-          R = Tokens;
+          R = Regex.Split(Value.Trim(), string.Format(@"\s*{0}\s*", Delimiter));
           break;
 
         default:

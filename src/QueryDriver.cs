@@ -38,21 +38,17 @@ namespace ASNA.Helpers.DataServices
 
     public object Exec()
     {
-      var Result = Query.Exec();
-      return Result;
+      return Query.Exec();
     }
 
     public object NextPage(string EncodedArgs)
     {
-      var Result = Query.NextPage(EncodedArgs);
-      return Result;
-
+      return Query.NextPage(EncodedArgs);
     }
 
     public object NextPage()
     {
-      var Result = Query.NextPage();
-      return Result;
+      return Query.NextPage();
     }
 
     #endregion // public members

@@ -94,27 +94,19 @@ namespace ASNA.Helpers.DataServices
       {
         DGFile.Close();
       }
-      var dt = DGDS.Tables[0];
-      return dt;
+      return DGDS.Tables[0];
     }
 
     private void CheckFieldsListAgainstRecord(DataTable dt)
     {
       foreach (string FieldName in Args.Inputs.Fields)
-        switch (true)
-        {
-          case true:
-            string Field = FieldName;
-            var State = false;
-            foreach (DataColumn Column in dt.Columns)
-              if (HelperFunctions.CompareStrings(Column.ColumnName.ToUpper(), Field.ToUpper()) == 0)
-                State = true;
-            if (!State) throw new System.ArgumentException(string.Format(@"Field '{0}' is not in the {1} file.", Field, Args.Inputs.File));
-            break;
-
-          default:
-            break;
-        }
+      {
+        var State = false;
+        foreach (DataColumn Column in dt.Columns)
+          if (HelperFunctions.CompareStrings(Column.ColumnName.ToUpper(), FieldName.ToUpper()) == 0)
+            State = true;
+        if (!State) throw new System.ArgumentException(string.Format(@"Field '{0}' is not in the {1} file.", FieldName, Args.Inputs.File));
+      }
 
     }
 
@@ -254,7 +246,7 @@ namespace ASNA.Helpers.DataServices
 
       for (int i = 0; i <= Args.Inputs.QueryParms.Count - 1; i++)
       {
-        NewValue = string.Format(@"{0}", DataGateAPI.EscapeQueryFieldValue(Args.Inputs.QueryParms[i].FieldValue.ToString()));
+        NewValue = DataGateAPI.EscapeQueryFieldValue(Args.Inputs.QueryParms[i].FieldValue.ToString());
         OldValue = string.Format(@"{{{0}}}", Args.Inputs.QueryParms[i].FieldName.ToUpper());
         QueryMask.Replace(OldValue, NewValue);
       }
